@@ -233,6 +233,38 @@ namespace AppScanUpdates
 		}
 		#endregion
 
+		#region InitializeUpdateForInstall()
+		/// <summary>
+		/// Selects the index-th update of the fetched list (1-based, as the index properties give
+		/// it), sets its kind by the same subject rules and joins its events to the invokers below.
+		/// </summary>
+		public void InitializeUpdateForInstall(int index)
+		{
+			update = updates[index];
+			if (IsMajorUpdate(update))
+			{
+				updateType = UpdateType.MajorUpdate;
+			}
+			else if (IsProductUpdate(update))
+			{
+				updateType = UpdateType.ProductUpdate;
+			}
+			else if (IsSecurityUpdate(update))
+			{
+				updateType = UpdateType.SecurityUpdate;
+			}
+			else
+			{
+				updateType = UpdateType.None;
+			}
+			update.OnDownloadBegin		+= new Action(update_OnDownloadBegin);
+			update.OnDownloadComplete	+= new Action<int>(update_OnDownloadComplete);
+			update.OnProgressChanged	+= new Action<int, int, string, string>(update_OnProgressChanged);
+			update.OnUpdateBegin		+= new Action(update_OnUpdateBegin);
+			update.OnUpdateComplete		+= new Action<int>(update_OnUpdateComplete);
+		}
+		#endregion
+
 		#region DownloadUpdate()
 		public void DownloadUpdate()
 		{ 

@@ -1011,7 +1011,7 @@ namespace AppScanUpdates
 			this.buttonInstall.Enabled = true;
             this.buttonInstall.Focus();
 
-			if (updateType != UpdateType.Unknown)
+			if (updateType != UpdateType.None)
 			{
 				this.labelUpdateInfo.Text	= String.Format(Strings.Instance.GetString("labelUpdateInfo.UpdateInfo"), this.updateMgr.UpdateName, this.updateMgr.UpdateDownloadSize);
 				this.labelUpdateInfo.Visible = true;
