@@ -617,6 +617,8 @@ namespace AppScanUpdates
 			// begins. Only security updates show install progress here.
 			if (this.updateMgr.InitializedType == UpdateType.ProductUpdate || this.updateMgr.InitializedType == UpdateType.MajorUpdate)
 			{
+				// The installer's end no longer reaches the closed dialog.
+				this.updateMgr.OnUpdateComplete	-= new AppScanUpdateManager.OnCompleteEventHandler(updateMgr_OnUpdateComplete);
 				this.Close();
 			}
 			else
