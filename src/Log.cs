@@ -137,7 +137,7 @@ namespace AppScanUpdates
 			this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Show;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 			this.Text = "Log.title";
-			this.Load += new System.EventHandler(this.Log_Load);
+			this.Shown += new System.EventHandler(this.Log_Load);
 			this.ResumeLayout(false);
 
 		}
@@ -150,6 +150,12 @@ namespace AppScanUpdates
 
 		private void ReadLog()
 		{
+			if (this.InvokeRequired)
+			{
+				this.Invoke(new ThreadStart(ReadLog));
+				return;
+			}
+
 			Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
 			// to disable the close button would not let us close even if they do a control-c
 			buttonClose.Enabled = false;
@@ -217,7 +223,7 @@ namespace AppScanUpdates
 
 		private void Log_Load(object sender, System.EventArgs e)
 		{
-			// The file is read off the UI thread, started only once the form has loaded.
+			// The reading thread starts once the form is shown, and reads the file on the UI thread.
 			logThread = new Thread(new ThreadStart(ReadLog));
 			logThread.Start();
 

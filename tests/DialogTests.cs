@@ -230,7 +230,13 @@ namespace AppScanUpdates.Tests
 				File.WriteAllLines(file, Enumerable.Range(1, 1500).Select(i => "line " + i));
 				AppScanUpdates dialog = Fixture.Open();
 				Fixture.Status(dialog, "labelstatus.NoUpdatesFound");
-				string shown = Fixture.LogText(() => Fixture.Find<Button>(dialog, "buttonViewUpdatesLog").PerformClick());
+				// opened and closed many times: a Log window that writes its text box from its reading
+				// thread breaks a few opens in a hundred under Mono
+				string shown = null;
+				for (int i = 0; i < 100; i++)
+				{
+					shown = Fixture.LogText(() => Fixture.Find<Button>(dialog, "buttonViewUpdatesLog").PerformClick());
+				}
 				Assert.StartsWith("Displaying the last 1000 lines of " + fixture.Root + @"/Logs\AppScanUpdates.log :" + Environment.NewLine + "line 501" + Environment.NewLine, shown);
 				Assert.EndsWith("line 1500" + Environment.NewLine + Environment.NewLine, shown);
 			});
@@ -276,6 +282,8 @@ namespace AppScanUpdates.Tests
 					dialog.Invalidate();
 				}));
 				Assert.Equal(Fixture.Text("AppScanUpdates.AgentException"), Fixture.Answer(DialogResult.OK));
+				Assert.Equal("fault", Fixture.WindowError.Message);
+				Fixture.WindowError = null;
 				Assert.True(program.Join(10000));
 				// the handlers that Main added would otherwise take the later tests' errors
 				Application.ThreadException -= (ThreadExceptionEventHandler)Handler(typeof(ThreadExceptionEventHandler), "Application_ThreadException");

@@ -100,12 +100,14 @@ namespace AppScanUpdates.Tests
 		}
 
 		#region driving the dialog
+		// what went wrong in a window procedure while a test ran
+		public static Exception WindowError;
+
 		static Fixture()
 		{
-			// Mono reports here what goes wrong in a window procedure, such as the Log window's
-			// reading thread writing to its text box while Mono still creates it, and with no
-			// handler it ends every message loop; a test looks at what its windows show instead.
-			Application.ThreadException += delegate { };
+			// Mono reports here what goes wrong in a window procedure, and with no handler it ends
+			// every message loop; the error is kept, and Run fails the test with it.
+			Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e) { WindowError = e.Exception; };
 		}
 
 		// runs a test with a new fixture on a thread of its own, whose windows and message loop
@@ -113,6 +115,7 @@ namespace AppScanUpdates.Tests
 		public static void Run(Action<Fixture> test)
 		{
 			Exception error = null;
+			WindowError = null;
 			Thread thread = new Thread(delegate()
 			{
 				try
@@ -129,6 +132,7 @@ namespace AppScanUpdates.Tests
 			});
 			thread.Start();
 			Assert.True(thread.Join(90000), "the test hung");
+			error = error ?? WindowError;
 			if (error != null)
 			{
 				ExceptionDispatchInfo.Capture(error).Throw();
@@ -211,7 +215,7 @@ namespace AppScanUpdates.Tests
 			return Application.OpenForms.OfType<T>().Where(f => !f.IsDisposed && f.Visible && match(f)).ToList();
 		}
 
-		// whether the Log window has read its file (on a thread of its own, started as it loads)
+		// whether the Log window has read its file (on a thread of its own, started once it is shown)
 		public static bool Shown(Log log)
 		{
 			Thread reader = (Thread)typeof(Log).GetField("logThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log);
