@@ -539,7 +539,7 @@ namespace AppScanUpdates
 		/// <summary>
 		/// Simulated install progress, since none is reported for a security install. The bar
 		/// advances one step per tick at 50 ms. From 71 on, each tick adds 100 ms, up to 2850 ms,
-		/// so reaching 99 takes about 48 seconds. At 99 the install is treated as failed.
+		/// so reaching 99 takes about 48 seconds. At 99 the install is treated as failed, once.
 		/// </summary>
 		private void timer1_Tick(object sender, System.EventArgs e)
 		{
@@ -549,6 +549,7 @@ namespace AppScanUpdates
 			}
 			else
 			{
+				this.timer1.Stop();
 				InstallationFailed(ResultCode.NONE);
 			}
 
@@ -1045,8 +1046,14 @@ namespace AppScanUpdates
 			}
 		}
 		
+		private delegate DialogResult MajorUpdateMessageBoxDelegate();
 		private DialogResult MajorUpdateMessageBox()
 		{			
+			if (this.InvokeRequired)
+			{
+				return (DialogResult)this.Invoke(new MajorUpdateMessageBoxDelegate(MajorUpdateMessageBox));
+			}
+
 			return MessageBox.Show(this, 
 				Strings.Instance.GetString("AppScanUpdates.NewMajorUpdate"), 
 				Strings.Instance.GetString("AppScanUpdates.title"), 
@@ -1129,6 +1136,11 @@ namespace AppScanUpdates
 				{
 					return string.Empty;
 				}
+				finally
+				{
+					if (key != null)
+						key.Close();
+				}
 			}
 		}
 
@@ -1165,6 +1177,11 @@ namespace AppScanUpdates
 				catch
 				{
 				}
+				finally
+				{
+					if (key != null)
+						key.Close();
+				}
 			}
 		}
 
@@ -1194,6 +1211,11 @@ namespace AppScanUpdates
 			{
 				return false;
 			}
+			finally
+			{
+				if (key != null)
+					key.Close();
+			}
 		}
 
 		private string GetProductCode()
@@ -1218,6 +1240,11 @@ namespace AppScanUpdates
 			catch
 			{
 				return string.Empty;
+			}
+			finally
+			{
+				if (key != null)
+					key.Close();
 			}
 		}
 
@@ -1245,6 +1272,8 @@ namespace AppScanUpdates
 			if (updateMgr != null)
 			{
                 updateMgr.CancelUpdate();
+				// An installer still running no longer reaches the closed dialog when it ends.
+				updateMgr.OnUpdateComplete	-= new AppScanUpdateManager.OnCompleteEventHandler(updateMgr_OnUpdateComplete);
 			}
 		}
 	}

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -139,6 +140,35 @@ namespace AppScanUpdates.Tests
 				Fixture.Status(dialog, "labelstatus.UpdateNotInstalled");
 				Assert.Equal("The installer AppScan Update SU1.sh ended with code 3.", Fixture.Find<Label>(dialog, "labelUpdateInfo").Text);
 				Assert.Equal("Retry", Fixture.Find<Button>(dialog, "buttonInstall").Text);
+			});
+		}
+
+		[Fact]
+		public void InstallThatOutlastsItsProgressFailsOnce()
+		{
+			Fixture.Run(fixture =>
+			{
+				string ran = Path.Combine(fixture.Root, "ran");
+				fixture.AddUpdate("AppScan Update SU1", "sleep 5; touch '" + ran + "'");
+				AppScanUpdates dialog = Fixture.Open();
+				Fixture.Status(dialog, "labelstatus.SecurityUpdate");
+				Button install = Fixture.Find<Button>(dialog, "buttonInstall");
+				install.PerformClick();
+				Fixture.Until(() => Fixture.Find<Label>(dialog, "labelProgressStatus").Text == Fixture.Text("labelProgressStatus.Installing"));
+				// the simulated progress brought near its end, where the install is taken as failed
+				Fixture.Find<ProgressBar>(dialog, "progressBar1").Value = 98;
+				Fixture.Status(dialog, "labelstatus.UpdateNotInstalled");
+				install.PerformClick();
+				Fixture.Status(dialog, "labelstatus.SecurityUpdate");
+				DateTime later = DateTime.Now.AddMilliseconds(500);
+				Fixture.Until(() => DateTime.Now > later);
+				Assert.Equal(Fixture.Text("labelstatus.SecurityUpdate"), Fixture.Find<Label>(dialog, "labelstatus").Text);
+				Assert.Equal("Install", install.Text);
+				// the installer's end no longer reaches the closed dialog (whose BeginInvoke would throw)
+				AppScanUpdateManager manager = (AppScanUpdateManager)typeof(AppScanUpdates).GetField("updateMgr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+				dialog.Close();
+				Assert.Null(typeof(AppScanUpdateManager).GetField("_OnUpdateComplete", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager));
+				Fixture.Until(() => File.Exists(ran));
 			});
 		}
 

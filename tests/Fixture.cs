@@ -175,13 +175,26 @@ namespace AppScanUpdates.Tests
 			Until(() => status.Text == Text(key));
 		}
 
-		// answers the message box that the program shows and returns its message
+		// answers the message box that the program shows and returns its message (from a timer,
+		// which also ticks in the box's own loop when the box is shown on this thread)
 		public static string Answer(DialogResult result)
 		{
-			Form box = null;
-			Until(() => (box = OpenForms<Form>(f => f.GetType().Name == "MessageBoxForm").FirstOrDefault()) != null);
-			string message = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-			box.Invoke(new MethodInvoker(() => box.DialogResult = result));
+			string message = null;
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 50;
+			timer.Tick += delegate
+			{
+				Form box = OpenForms<Form>(f => f.GetType().Name == "MessageBoxForm").FirstOrDefault();
+				if (box != null)
+				{
+					timer.Stop();
+					message = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+					box.Invoke(new MethodInvoker(() => box.DialogResult = result));
+				}
+			};
+			timer.Start();
+			Until(() => message != null);
+			timer.Dispose();
 			return message;
 		}
 
