@@ -6,7 +6,7 @@ using DWUpdateServiceLib;
 namespace AppScanUpdates
 {
 	/// <summary>
-	/// AppScanUpdatesManager Summary
+	/// AppScanUpdateManager Summary
 	/// </summary>
 	public class AppScanUpdateManager
 	{
@@ -44,12 +44,9 @@ namespace AppScanUpdates
 			// instead of a call on the agent.
 			if (updatesAgent != null)
 			{
-				if (updatesAgent != null)
+				if (updatesAgent.CanConnect()) 
 				{
-					if (updatesAgent.CanConnect()) 
-					{
-						return updatesAgent.IsConnectedEx(productCode);
-					}
+					return updatesAgent.IsConnectedEx(productCode);
 				}
 			}
 			return false;
@@ -57,17 +54,14 @@ namespace AppScanUpdates
 		#endregion
 
 		// Checks for new messages
-		#region HasMessages()
+		#region CheckForMessages()
 		public bool CheckForMessages()
 		{
 			if (updatesAgent != null)
 			{
-				if (updatesAgent != null)
+				if (updatesAgent.CanConnect()) 
 				{
-					if (updatesAgent.CanConnect()) 
-					{
-						return updatesAgent.HasMessages(productCode);
-					}
+					return updatesAgent.HasMessages(productCode);
 				}
 			}
 			return false;
@@ -76,20 +70,17 @@ namespace AppScanUpdates
 		#endregion
 
 
-		#region GetEnuUpdates()
+		#region GetEnumUpdates()
 		public bool GetEnumUpdates()
 		{
 			if (updatesAgent != null)
 			{
-				if (updatesAgent != null)
+				if (updatesAgent.CanConnect()) 
 				{
-					if (updatesAgent.CanConnect()) 
-					{
-						// This replaces the list that UpdatesCount and the index properties read.
-						// A false return leaves the previous list in place.
-						updates = updatesAgent.EnumUpdates(productCode);
-						return true;
-					}
+					// This replaces the list that UpdatesCount and the index properties read.
+					// A false return leaves the previous list in place.
+					updates = updatesAgent.EnumUpdates(productCode);
+					return true;
 				}
 			}
 			return false;
@@ -343,7 +334,7 @@ namespace AppScanUpdates
 		#endregion
 
 
-		#region UpdateErrorDescription
+		#region ErrorDescription
 		public string ErrorDescription
 		{
 			get
