@@ -68,8 +68,6 @@ namespace AppScanUpdates
 
 		public AppScanUpdates()
 		{	
-			string message = string.Empty;
-			
 			// A localization failure is not fatal; the dialog continues without it.
 			try
 			{
@@ -641,7 +639,7 @@ namespace AppScanUpdates
 			try
 			{
 				// Errors are ignored; a file that can't be deleted remains for the next read.
-				string updateFile = System.IO.Path.GetTempPath() + AppScanUpdates.securityUpdateResult;;
+				string updateFile = System.IO.Path.GetTempPath() + AppScanUpdates.securityUpdateResult;
 				System.IO.FileInfo file = new System.IO.FileInfo(updateFile);
 				if (file.Exists)
 					file.Delete();
@@ -790,9 +788,7 @@ namespace AppScanUpdates
 				System.Runtime.Remoting.Messaging.AsyncResult asyncResult = (System.Runtime.Remoting.Messaging.AsyncResult) result;
 				AppScanUpdateManager.CheckDelegate del = (AppScanUpdateManager.CheckDelegate) asyncResult.AsyncDelegate;
 				
-				bool connected							= false;
-                
-				connected = del.EndInvoke(result);
+				bool connected = del.EndInvoke(result);
 
 				if (connected)
 				{
@@ -1202,7 +1198,7 @@ namespace AppScanUpdates
 					object temp = key.GetValue(keyname);
 					if (temp != null)
 					{
-						return (temp.ToString() == "1" ? true : false);
+						return temp.ToString() == "1";
 					}
 				}
 				return false;

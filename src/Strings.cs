@@ -30,7 +30,7 @@ namespace AppScanUpdates
 			{
 				// The argument is ignored for static fields. Enum member names are unique, so Add
 				// never meets a duplicate key.
-				shortcutTable.Add(ft.Name, (System.Windows.Forms.Shortcut)ft.GetValue(System.Windows.Forms.Shortcut.None));
+				shortcutTable.Add(ft.Name, ft.GetValue(System.Windows.Forms.Shortcut.None));
 			}
 
 		}
@@ -63,8 +63,7 @@ namespace AppScanUpdates
 			{
 				return (string)cache[resourceId];
 			}
-			string resourceText = "";
-			resourceText = localResourceManager.GetString(resourceId);
+			string resourceText = localResourceManager.GetString(resourceId);
 
 			if (resourceText == null)
 			{
@@ -223,7 +222,7 @@ namespace AppScanUpdates
 		private void SetControlString(string owner, Control control)
 		{
 			// logic is based on the type of control
-			string type = control.GetType().Name.ToString();
+			string type = control.GetType().Name;
 			
 			// renders checkboxes and radio buttons (and groupboxe) with a flat style for XP/system default behavior
 			
