@@ -137,7 +137,7 @@ namespace AppScanUpdates
 			this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Show;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 			this.Text = "Log.title";
-			this.Shown += new System.EventHandler(this.Log_Load);
+			this.Shown += new System.EventHandler(this.Log_Shown);
 			this.ResumeLayout(false);
 
 		}
@@ -221,7 +221,7 @@ namespace AppScanUpdates
 
 		}
 
-		private void Log_Load(object sender, System.EventArgs e)
+		private void Log_Shown(object sender, System.EventArgs e)
 		{
 			// The reading thread starts once the form is shown, and reads the file on the UI thread.
 			logThread = new Thread(new ThreadStart(ReadLog));
